@@ -13,7 +13,7 @@ namespace ArcadeOS
 {
     public partial class MainWindow : Window
     {
-        private const string PortalUrl = "http://203.0.113.10:8080/";
+        private static readonly string PortalUrl = Environment.GetEnvironmentVariable("ARCADEOS_PORTAL_URL") ?? "http://203.0.113.10:8080/";
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
 
         private readonly string _gamesDir = @"C:\ArcadeOS\Games";
