@@ -224,17 +224,24 @@ namespace ArcadeOS
                             ? downloadUrl
                             : new Uri(new Uri(PortalUrl), downloadUrl).ToString();
 
+                    // Descarcam jocuri doar de pe portal
+                    if (new Uri(absoluteUrl).GetLeftPart(UriPartial.Authority) != new Uri(PortalUrl).GetLeftPart(UriPartial.Authority))
+                        return;
+
                     using var resp = await Http.GetAsync(absoluteUrl, HttpCompletionOption.ResponseHeadersRead);
                     resp.EnsureSuccessStatusCode();
 
                     await using var netStream = await resp.Content.ReadAsStreamAsync();
-                    await using var fileStream = File.Create(localPath);
-                    await netStream.CopyToAsync(fileStream);
+                    string partPath = localPath + ".part";
+                    await using (var fileStream = File.Create(partPath))
+                    {
+                        await netStream.CopyToAsync(fileStream);
+                    }
+                    File.Move(partPath, localPath);
 
                     await PushInstalledGamesToWebAsync();
                 }
 
-                Hide();
                 var startInfo = new ProcessStartInfo
                 {
                     FileName = localPath,
@@ -243,6 +250,7 @@ namespace ArcadeOS
                 };
 
                 using var proc = Process.Start(startInfo);
+                Hide();
                 if (proc != null)
                     await proc.WaitForExitAsync();
 
