@@ -163,6 +163,10 @@ namespace ArcadeOS
         {
             try
             {
+                // Primim mesaje doar de la paginile portalului
+                if (new Uri(e.Source).GetLeftPart(UriPartial.Authority) != new Uri(PortalUrl).GetLeftPart(UriPartial.Authority))
+                    return;
+
                 string raw = e.WebMessageAsJson;
                 using JsonDocument doc = JsonDocument.Parse(raw);
                 JsonElement root = doc.RootElement;
